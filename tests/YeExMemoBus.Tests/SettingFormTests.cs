@@ -3,6 +3,7 @@ using Xunit;
 
 namespace HMI.Device.Yaskawa.ExMemo.Tests
 {
+    [Collection("Plc")]
     public class SettingFormTests
     {
         /// <summary>
@@ -24,6 +25,12 @@ namespace HMI.Device.Yaskawa.ExMemo.Tests
         public void Test_WithEmptyIP_ReportsFailure()
         {
             Assert.Equal("연결 실패", ClickTest("", "10001"));
+        }
+
+        [Fact]
+        public void Test_AgainstController_ReportsLoopBackAnswer()
+        {
+            Assert.Equal("루프백 응답 수신: IP=10.77.0.2,PortNo=10051", ClickTest(PlcFixture.PLC_IP, PlcFixture.PORT_NO.ToString()));
         }
     }
 }
