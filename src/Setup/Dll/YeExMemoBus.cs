@@ -194,6 +194,7 @@ namespace HMI.Device.Yaskawa.ExMemo
                     m_Client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     m_Client.Connect(_strAddress, _nPort);
                     m_bConnect = m_Client.Connected;
+                    m_remoteEP = m_Client.RemoteEndPoint;
                 }
                 else
                 {
@@ -295,7 +296,7 @@ namespace HMI.Device.Yaskawa.ExMemo
 
             if (MemobusUDPMsg_Ex(dwRespDataLen, m_byRd_SBuff, ref m_byRd_RBuff) == MP_RT.SUCCESS)
             {
-                Buffer.BlockCopy(m_byRd_RBuff, EX_AVA_DATA_INDEX, _pWBuf, 0, dwRegNum);
+                Buffer.BlockCopy(m_byRd_RBuff, EX_AVA_DATA_INDEX, _pWBuf, 0, dwRegNum * 2);
                 return 1;
             }
             return -1;
@@ -624,7 +625,7 @@ namespace HMI.Device.Yaskawa.ExMemo
             {
                 nWriteLength = dwRegNum / 8 + ((dwRegNum % 8) > 0 || dwRegNum < 8 ? 1 : 0);
                 int idx = 0;
-                ushort[] bitData = new ushort[nWriteLength];
+                byte[] bitData = new byte[nWriteLength];
                 for (int i = 0; i < nWriteLength; i++)
                 {
                     for (int j = 0; j < 8; j++)
@@ -633,16 +634,16 @@ namespace HMI.Device.Yaskawa.ExMemo
 
                         if ((ushort)_pWBuf.GetValue(idx) == 0x01)
                         {
-                            bitData[i] += (ushort)Math.Pow(2, j);
+                            bitData[i] += (byte)Math.Pow(2, j);
                         }
                         idx++;
                     }
                 }
 
-                Buffer.BlockCopy(bitData, 0, m_byWr_RBuff, 0, nWriteLength * 2);
+                Buffer.BlockCopy(bitData, 0, m_byWr_RBuff, 0, nWriteLength);
 
                 GetMemobusCommand(_byCMD, byCpuNo, dwRegNum, _dwStartAddr, m_byWr_RBuff, ref m_byWr_SBuff);
-                nWriteLength = HEADER218_LENGTH + MEMOBUS_LENGTH + nWriteLength * 2;
+                nWriteLength = HEADER218_LENGTH + MEMOBUS_LENGTH + nWriteLength;
 
                 enRtn = MemobusUDPMsg(nWriteLength, m_byWr_SBuff, ref m_byWr_RBuff);
             }
@@ -728,7 +729,7 @@ namespace HMI.Device.Yaskawa.ExMemo
                     break;
                 case MP_SFC.WR_MB:
                     int numBitToByte = _dwRegNum / 8 + ((_dwRegNum % 8) > 0 || _dwRegNum < 8 ? 1 : 0);
-                    shSendLen = (HEADER218_LENGTH + MEMOBUS_LENGTH + numBitToByte * 2);
+                    shSendLen = (HEADER218_LENGTH + MEMOBUS_LENGTH + numBitToByte);
                     dwData = (7 + numBitToByte);
                     break;
                 case MP_SFC.WR_MW:
@@ -1066,6 +1067,7 @@ namespace HMI.Device.Yaskawa.ExMemo
                 switch (_address.Substring(0, 2).ToUpper())
                 {
                     case "MB":
+                    case "IB":
                         {
                             short.TryParse(_address.Substring(2, _address.Length - 3), out _first);
                             short.TryParse(_address.Substring(_address.Length - 1, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.CurrentCulture, out _second);
@@ -1249,7 +1251,7 @@ namespace HMI.Device.Yaskawa.ExMemo
                     case "IB":
                         usData = new ushort[_values.Length];
 
-                        retVal = this.ReadMReg_Ex(addr, MP_SFC.EX_RD_IW, MP_DATA_TYPE.BIT, usData);
+                        retVal = this.ReadReg(addr, MP_SFC.RD_IB, MP_DATA_TYPE.BIT, usData);
                         _values = Array.ConvertAll(usData, val => val.ToString());
                         break;
 
