@@ -35,7 +35,7 @@ namespace HMI.Device.Yaskawa.ExMemo.Stubs
 
             TcpListener listener = new TcpListener(IPAddress.Any, nPort);
             listener.Start();
-            new Thread(() => { while (true) { Socket client = listener.AcceptSocket(); new Thread(() => ServeTcp(client)) { IsBackground = true }.Start(); } }) { IsBackground = true }.Start();
+            new Thread(() => AcceptTcp(listener)) { IsBackground = true }.Start();
 
             Socket udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             udp.Bind(new IPEndPoint(IPAddress.Any, nPort));
@@ -51,6 +51,18 @@ namespace HMI.Device.Yaskawa.ExMemo.Stubs
                 {
                     udp.SendTo(resp, remoteEP);
                 }
+            }
+        }
+
+        /// <summary>
+        /// TCP 연결을 받아 연결마다 스레드로 처리한다.
+        /// </summary>
+        static void AcceptTcp(TcpListener _listener)
+        {
+            while (true)
+            {
+                Socket client = _listener.AcceptSocket();
+                new Thread(() => ServeTcp(client)) { IsBackground = true }.Start();
             }
         }
 
