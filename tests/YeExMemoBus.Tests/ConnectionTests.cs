@@ -23,5 +23,14 @@ namespace HMI.Device.Yaskawa.ExMemo.Tests
             Assert.Equal(new object[] { SocketAsyncOperation.Connect, SocketAsyncOperation.Disconnect }, ops);
             Assert.False(new YeExMemoBus().Open("10.77.0.9", PlcFixture.PORT_NO));
         }
+
+        [Fact]
+        public void Open_AfterRefusedTcpOpen_OpensAgain()
+        {
+            YeExMemoBus bus = new YeExMemoBus();
+            Assert.False(bus.Open(ProtocolType.Tcp, PlcFixture.PLC_IP, PlcFixture.PORT_NO + 1));
+            Assert.True(bus.Open(ProtocolType.Tcp, PlcFixture.PLC_IP, PlcFixture.PORT_NO));
+            bus.Close();
+        }
     }
 }

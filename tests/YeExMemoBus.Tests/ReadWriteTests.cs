@@ -105,5 +105,15 @@ namespace HMI.Device.Yaskawa.ExMemo.Tests
             Assert.Equal(-1, closed.GetValue("MW00010", ref values));
             Assert.Equal(-1, closed.SetValue("MW00010", "1"));
         }
+
+        [Fact]
+        public void Read_WithNoAnswer_ReturnsMinusOne()
+        {
+            YeExMemoBus silent = new YeExMemoBus();
+            string[] values = new string[1];
+            Assert.True(silent.Open(PlcFixture.PLC_IP, PlcFixture.PORT_NO + 1));
+            Assert.Equal(-1, silent.GetValue("MW00010", ref values));
+            silent.Close();
+        }
     }
 }

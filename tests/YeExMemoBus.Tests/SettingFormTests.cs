@@ -31,6 +31,7 @@ namespace HMI.Device.Yaskawa.ExMemo.Tests
         public void Test_AgainstController_ReportsLoopBackAnswer()
         {
             Assert.Equal("루프백 응답 수신: IP=10.77.0.2,PortNo=10051", ClickTest(PlcFixture.PLC_IP, PlcFixture.PORT_NO.ToString()));
+            Assert.Equal("루프백 응답 없음: IP=10.77.0.2,PortNo=10052", ClickTest(PlcFixture.PLC_IP, (PlcFixture.PORT_NO + 1).ToString()));
         }
     }
 }

@@ -221,6 +221,8 @@ namespace HMI.Device.Yaskawa.ExMemo
             {
                 m_bConnect = false;
                 Debug.Print("ExMemoBus Open --> " + ex.Message);
+                if (m_Client != null) m_Client.Close();
+                m_Client = null;
             }
 
             if (m_bConnect)
@@ -904,7 +906,15 @@ namespace HMI.Device.Yaskawa.ExMemo
             }
 
             //receive
-            if ((nRead = m_Client.ReceiveFrom(_recv, DATA_MAX_SIZE, SocketFlags.None, ref m_remoteEP)) <= 0)
+            try
+            {
+                nRead = m_Client.ReceiveFrom(_recv, DATA_MAX_SIZE, SocketFlags.None, ref m_remoteEP);
+            }
+            catch (SocketException ex)
+            {
+                Debug.Print("LoopBackTest --> " + ex.Message);
+            }
+            if (nRead <= 0)
             {
                 return 0;
             }
@@ -1282,7 +1292,7 @@ namespace HMI.Device.Yaskawa.ExMemo
                         return -1;
                 }
 
-                retVal = _values.Length > 0 ? 1 : -1;
+                retVal = retVal > 0 && _values.Length > 0 ? 1 : -1;
             }
 
             return retVal;
@@ -1351,7 +1361,7 @@ namespace HMI.Device.Yaskawa.ExMemo
                     case "MB":
                         retVal = this.WriteReg(addr, MP_SFC.WR_MB, MP_DATA_TYPE.BIT, new ushort[] { 1 });
                         System.Threading.Thread.Sleep(200);
-                        retVal = retVal & this.WriteReg(addr, MP_SFC.WR_MB, MP_DATA_TYPE.BIT, new ushort[] { 0 });
+                        retVal = Math.Min(retVal, this.WriteReg(addr, MP_SFC.WR_MB, MP_DATA_TYPE.BIT, new ushort[] { 0 }));
                         break;
 
                     default:
