@@ -768,10 +768,10 @@ namespace HMI.Device.Yaskawa.ExMemo
 
             if (_bypWBuf != null)
             {
-                Buffer.BlockCopy(_bypWBuf, 0, _bypCmdBuf, 21, _dwRegNum * 2);
+                Buffer.BlockCopy(_bypWBuf, 0, _bypCmdBuf, HEADER218_LENGTH + MEMOBUS_LENGTH, _dwRegNum * 2);
                 if (_byCMD != MP_SFC.WR_MB)
                 {
-                    for (int i = 21; i < shSendLen; i += 2)
+                    for (int i = HEADER218_LENGTH + MEMOBUS_LENGTH; i < shSendLen; i += 2)
                     {
                         SWAP(ref _bypCmdBuf[i], ref _bypCmdBuf[i + 1]);
                     }
@@ -861,33 +861,33 @@ namespace HMI.Device.Yaskawa.ExMemo
         {
             if (m_Client == null) return -1;
 
-            byte[] _header = new byte[12];
+            byte[] _header = new byte[HEADER218_LENGTH];
             byte[] _body = new byte[10];
-            byte[] _send = new byte[16777215];
-            byte[] _recv = new byte[16777215];
+            byte[] _send = new byte[DATA_MAX_SIZE];
+            byte[] _recv = new byte[DATA_MAX_SIZE];
 
             int shSendLen = 0;
             int regNum = 0;
 
-            shSendLen = 21;
+            shSendLen = HEADER218_LENGTH + MEMOBUS_LENGTH;
             regNum = 7;
 
-            _header[0] = 0x11;                      // 서브 헤더
+            _header[0] = MEMOBUS_COMMAND;                      // 서브 헤더
             _header[1] = (byte)m_nIDNumber;                    // Service ID
-            _header[2] = 0x00;                     // 상대국 Station 번호
-            _header[3] = 0x00;                     // 상대국 채널 번호
-            _header[4] = 0x00;                          // 자국 Station 번호
-            _header[5] = 0x00;                          // 자국 채널 번호
+            _header[2] = DESTINATION_CH_NO;                     // 상대국 Station 번호
+            _header[3] = DESTINATION_CH_NO;                     // 상대국 채널 번호
+            _header[4] = SOURCE_CH_NO;                          // 자국 Station 번호
+            _header[5] = SOURCE_CH_NO;                          // 자국 채널 번호
             _header[6] = (byte)(shSendLen & 0x00FF);            // 전문 길이 하위
             _header[7] = (byte)((shSendLen & 0xFF00) >> 8);        // 전문 길이 상위
-            _header[8] = 0x00;                                 // 데이터/CHK 와치독 타이머
-            _header[9] = 0x00;                                 // 데이터/CHK 와치독 타이머
-            _header[10] = 0x00;                                // 데이터/CHK 선택과 시각
-            _header[11] = 0x00;                                // 데이터/CHK 선택과 시각
+            _header[8] = DUMMY;                                 // 데이터/CHK 와치독 타이머
+            _header[9] = DUMMY;                                 // 데이터/CHK 와치독 타이머
+            _header[10] = DUMMY;                                // 데이터/CHK 선택과 시각
+            _header[11] = DUMMY;                                // 데이터/CHK 선택과 시각
 
             _body[0] = (byte)(regNum & 0x00FF);              // Absort (Seg#0) --> 전송명령 char 수 (WORD LOW)
             _body[1] = (byte)((regNum & 0xFF00) >> 8);           // Absort (Seg#0) --> 전송명령 char 수 (WORD HIGH)
-            _body[2] = 0x20;                                   // Absort(MFC)  --> 항상 0x20
+            _body[2] = MFC;                                   // Absort(MFC)  --> 항상 0x20
             _body[3] = 0x08;                            // Absort(SFC)  --> SFC코드
             _body[4] = 0x10;                        // Absort(CPU S.No) --> BaseCPU 번화 설정 한다 (고,보안 사용 안함)
             _body[5] = 0xfe;
@@ -895,8 +895,8 @@ namespace HMI.Device.Yaskawa.ExMemo
             _body[7] = 0x0f;
             _body[8] = 0x0f;
 
-            Buffer.BlockCopy(_header, 0, _send, 0, 12);
-            Buffer.BlockCopy(_body, 0, _send, 12, 9);
+            Buffer.BlockCopy(_header, 0, _send, 0, HEADER218_LENGTH);
+            Buffer.BlockCopy(_body, 0, _send, HEADER218_LENGTH, MEMOBUS_LENGTH);
 
             int nWrite = 0;
             int nRead = 0;
