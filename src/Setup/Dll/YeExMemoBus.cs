@@ -465,7 +465,6 @@ namespace HMI.Device.Yaskawa.ExMemo
         MP_RT GetCheckRespData_Ex(int _shRecLen, byte[] _bypSBuf, ref byte[] _bypRBuf)
         {
             int shChkLen = 0;
-            int dwRespDataLen = 0;
 
             byte[] bSend = new byte[_shRecLen < 128 ? 128 : _shRecLen];
             byte[] bRecv = new byte[_shRecLen < 128 ? 128 : _shRecLen];
@@ -482,8 +481,6 @@ namespace HMI.Device.Yaskawa.ExMemo
                     shChkLen = READ_LENGTH;
                     break;
             }
-
-            dwRespDataLen = (bSend[21] << 8) | bSend[EX_AVA_DATA_INDEX];
 
             if (_shRecLen != shChkLen)
             {
@@ -790,7 +787,6 @@ namespace HMI.Device.Yaskawa.ExMemo
         MP_RT GetCheckRespData(int _shRecLen, byte[] _bypSBuf, ref byte[] _bypRBuf)
         {
             int shChkLen = 0;
-            int dwRespDataLen = 0;
 
             byte[] bSend = new byte[_shRecLen < 128 ? 128 : _shRecLen];
             byte[] bRecv = new byte[_shRecLen < 128 ? 128 : _shRecLen];
@@ -813,8 +809,6 @@ namespace HMI.Device.Yaskawa.ExMemo
                     shChkLen--;
                     break;
             }
-
-            dwRespDataLen = (bSend[21] << 8) | bSend[EX_AVA_DATA_INDEX];
 
             if (_shRecLen != shChkLen)
             {
@@ -898,9 +892,8 @@ namespace HMI.Device.Yaskawa.ExMemo
             Buffer.BlockCopy(_header, 0, _send, 0, HEADER218_LENGTH);
             Buffer.BlockCopy(_body, 0, _send, HEADER218_LENGTH, MEMOBUS_LENGTH);
 
-            int nWrite = 0;
             int nRead = 0;
-            if ((nWrite = m_Client.SendTo(_send, shSendLen, SocketFlags.None, m_remoteEP)) != shSendLen)
+            if (m_Client.SendTo(_send, shSendLen, SocketFlags.None, m_remoteEP) != shSendLen)
             {
                 return 0;
             }
@@ -1195,7 +1188,6 @@ namespace HMI.Device.Yaskawa.ExMemo
             int retVal = -1;
 
             _address = _address.ToUpper();
-            int count = _values.Length;
 
             _address = _address.Replace("%", "");
             short addr = GetStartAddress(_address);
